@@ -747,7 +747,7 @@ namespace WelreTro
                 // Keep the session only while the iterator has records left.
                 if (IteratorRemaining(response) <= 0) EndQbSession();
 
-                return new { ok = true, xml = response };
+                return new { ok = true, qbxml = response };
             }
             catch (Exception ex)
             {
