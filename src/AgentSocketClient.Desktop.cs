@@ -236,7 +236,8 @@ public sealed class AgentSocketClient
                 if (p.TryGetProperty("error", out var errEl) && errEl.ValueKind == JsonValueKind.String) error = errEl.GetString();
                 if (p.TryGetProperty("qbxml", out var rxEl) && rxEl.ValueKind == JsonValueKind.String) responseXml = rxEl.GetString();
             }
-            string reply = JsonSerializer.Serialize(new { id, ok, action, error, qbxml = responseXml });
+            // A successful reply carries the handler's whole result as returnValue.
+            string reply = JsonSerializer.Serialize(new { id, ok, action, error, qbxml = responseXml, returnValue = ok ? p : (JsonElement?)null });
             await SendText(ws, reply, ct);
             // Set only after the reply is out, so the catch below knows whether an error reply
             // would duplicate it.

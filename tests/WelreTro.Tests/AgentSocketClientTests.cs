@@ -44,6 +44,26 @@ public sealed class AgentSocketClientTests : IDisposable
     }
 
     [Fact]
+    public async Task StatusResultReachesTheServerAsReturnValue()
+    {
+        // The shape MainWindow gives a QbStatusResult in camelCase.
+        string status = JsonSerializer.Serialize(new
+        {
+            quickBooksRunning = false, processName = (string?)null, processCount = 0, sdkAvailable = true,
+            companyFileOpen = false, canConnect = true, blockingIssue = (string?)null,
+            message = "QuickBooks is not open. Refresh opens the saved company file.", details = (string?)null,
+            checkedAt = new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Utc),
+        });
+        Start("good", (_, _) => Task.FromResult(status));
+        var ws = await _server.NextAgent();
+        await TestAgentServer.Send(ws, new { id = "s1", action = "qb.status" });
+        var reply = await TestAgentServer.Receive(ws);
+
+        Assert.True(reply.GetProperty("ok").GetBoolean());
+        Assert.Equal(status, reply.GetProperty("returnValue").GetRawText());
+    }
+
+    [Fact]
     public async Task FailuresGiveOneErrorReplyWithTheSameId()
     {
         Start("good", (action, _) => action switch
@@ -61,6 +81,7 @@ public sealed class AgentSocketClientTests : IDisposable
         Assert.Equal(new[] { "1", "2", "3" }, replies.Select(r => r.GetProperty("id").GetString()));
         Assert.All(replies, r => Assert.False(r.GetProperty("ok").GetBoolean()));
         Assert.Equal("Empty QBXML", replies[0].GetProperty("error").GetString());
+        Assert.Equal(JsonValueKind.Null, replies[0].GetProperty("returnValue").ValueKind);
         Assert.Equal("handler broke", replies[1].GetProperty("error").GetString());
     }
 
