@@ -25,7 +25,8 @@ namespace WelreTro
         private AgentSocketClient? _agentSocket;
         private bool _waitingForPassword = false;
         private readonly int _port = 47892;
-        private readonly string _serverUrl = "https://connector-server.example";
+        // WELRETRO_SERVER_URL points the agent at another server, such as the stand-in in stubs/AgentServer.
+        private readonly string _serverUrl = Environment.GetEnvironmentVariable("WELRETRO_SERVER_URL") ?? "https://connector-server.example";
         private readonly HttpClient _http = CreateHttp();
         private bool _firstActivation = true;
 
