@@ -62,6 +62,9 @@ public sealed class AgentSocketClient
         // Reset to 3000 after every successful connect, so a long outage doesn't leave later drops
         // waiting a full minute.
         int delay = 3000;
+        // Set once a fresh token is tried at once, and cleared once the server sends a command on
+        // it, so a token that is still rejected after re-login waits out the backoff.
+        bool reloggedIn = false;
         while (!ct.IsCancellationRequested)
         {
             try
@@ -114,6 +117,7 @@ public sealed class AgentSocketClient
                     // length must come from ms.Length.
                     string json = Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
                     await HandleMessage(ws, json, ct);
+                    reloggedIn = false;
                 }
                 _onStatus?.Invoke("Server connection closed");
             }
@@ -140,10 +144,14 @@ public sealed class AgentSocketClient
                     if (!string.IsNullOrEmpty(fresh))
                     {
                         _token = fresh;
-                        // Backoff restarts at 1 s rather than 3 s after a fresh token; the
-                        // continue skips the wait for this attempt.
-                        delay = 1000;
-                        continue; // reconnect right away with the new token
+                        if (!reloggedIn)
+                        {
+                            // Backoff restarts at 1 s rather than 3 s after a fresh token; the
+                            // continue skips the wait for this attempt.
+                            reloggedIn = true;
+                            delay = 1000;
+                            continue; // reconnect right away with the new token
+                        }
                     }
                 }
                 _onStatus?.Invoke("Server connect failed: " + ex.Message);

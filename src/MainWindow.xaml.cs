@@ -316,8 +316,8 @@ namespace WelreTro
             AppWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
 
             // Center the window on the work area.
-            int x = Math.Max(0, (area.Width - width) / 2);
-            int y = Math.Max(0, (area.Height - height) / 2);
+            int x = area.X + Math.Max(0, (area.Width - width) / 2);
+            int y = area.Y + Math.Max(0, (area.Height - height) / 2);
             AppWindow.Move(new Windows.Graphics.PointInt32(x, y));
         }
 
@@ -637,7 +637,7 @@ namespace WelreTro
                 // A held session is only good while QuickBooks is still running. If QuickBooks has
                 // gone away since the last call, drop the old ticket before deciding whether this
                 // request can continue.
-                if (!isContinue && !before.running) EndQbSession();
+                if (!before.running) EndQbSession();
 
                 // A continue without the held session cannot be answered.
                 if (isContinue && (_qbRp == null || string.IsNullOrEmpty(_qbTicket)))

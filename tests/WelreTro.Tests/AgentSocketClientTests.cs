@@ -97,6 +97,18 @@ public sealed class AgentSocketClientTests : IDisposable
     }
 
     [Fact]
+    public async Task TokenStillRejectedAfterReloginBacksOff()
+    {
+        int relogins = 0;
+        Start("stale", (_, _) => Task.FromResult("{}"), () => { Interlocked.Increment(ref relogins); return Task.FromResult<string?>("refused"); });
+        await Task.Delay(2500);
+
+        // stale, then refused at once, then refused again after 1 s; the next try waits 2 s more.
+        lock (_server.Requests) Assert.Equal(3, _server.Requests.Count);
+        Assert.Equal(3, relogins);
+    }
+
+    [Fact]
     public async Task ReloginWithNoSavedPasswordEndsTheLoop()
     {
         var asked = new TaskCompletionSource();
