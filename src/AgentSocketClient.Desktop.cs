@@ -12,8 +12,8 @@ namespace WelreTro;
 
 /// <summary>
 /// Desktop connector client. Opens a persistent WebSocket to the agent server; the
-/// server pushes Web Connector commands (authenticate / sendRequestXML / receiveResponseXML
-/// / ...) and the client runs them through the command handler and replies.
+/// server pushes commands (qb.status / qb.xml) and the client runs them through the
+/// command handler and replies.
 /// No inbound port is exposed on this machine.
 /// </summary>
 public sealed class AgentSocketClient
@@ -83,7 +83,6 @@ public sealed class AgentSocketClient
 
                 await ws.ConnectAsync(uri, ct);
                 _onStatus?.Invoke("Connected to server");
-                // Connect succeeded, so backoff starts over from 3 s.
                 delay = 3000; // reset backoff after a successful connect
                 var buffer = new byte[8192];
                 bool closed = false;

@@ -9,7 +9,7 @@ namespace WelreTro;
 
 public static class AppSettings
 {
-    // Settings live under %LOCALAPPDATA%\ZappsQbConnector.
+    // Settings live under %LOCALAPPDATA%\PririnoQbConnector.
     private static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PririnoQbConnector");
     private static readonly string FilePath = Path.Combine(Dir, "settings.json");

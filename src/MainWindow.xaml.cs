@@ -64,7 +64,7 @@ namespace WelreTro
             TrayIcon.PopupActivation = H.NotifyIcon.Core.PopupActivationMode.LeftClick
                                      | H.NotifyIcon.Core.PopupActivationMode.DoubleClick
                                      | H.NotifyIcon.Core.PopupActivationMode.RightClick;
-            // the real installed version, not a hardcoded string.
+            // The title shows the assembly's version.
             var ver = typeof(MainWindow).Assembly.GetName().Version;
             // When the assembly has no version, the title uses this fixed text. Only three version
             // parts are shown.
