@@ -22,7 +22,7 @@ public sealed class AgentSocketClient
     private readonly string _agentId;
     private readonly Func<string, string?, Task<string>> _onCommand;
     private readonly Action<string>? _onStatus;
-    private readonly SemaphoreSlim _send = new(1, 1);
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly Func<Task<string?>>? _relogin;
 
     private CancellationTokenSource? _cts;
@@ -195,14 +195,14 @@ public sealed class AgentSocketClient
     {
         // Encoded before taking the lock, so the semaphore is held only for the send itself.
         byte[] bytes = Encoding.UTF8.GetBytes(json);
-        await _send.WaitAsync(ct);
+        await _sendLock.WaitAsync(ct);
         try
         {
             await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, ct);
         }
         finally
         {
-            _send.Release();
+            _sendLock.Release();
         }
     }
 
